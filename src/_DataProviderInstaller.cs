@@ -122,37 +122,34 @@ namespace DataProvider.Installer
                     string szFile = null;
                     List<string> listDependency = new List<string>();
 
-                    // Casting each child to XmlElement fails on comments or text nodes inside a
-                    // provider, and that exception ends loading with the configuration marked as
-                    // not OK.
-                    foreach (XmlElement xeProviderDetail in xeProvider.ChildNodes)
+                    // Comments and text nodes inside a provider fall through the switch below
+                    // by their names ("#comment", "#text"), like unknown elements.
+                    foreach (XmlNode xeProviderDetail in xeProvider.ChildNodes)
                     {
                         // Element names are matched in lower case, so "Invariant" and "INVARIANT"
                         // both work; unknown elements are ignored.
                         switch (xeProviderDetail.Name.ToLower())
                         {
                             case KeywordInvariant:
-                                // InnerXml keeps entity escapes such as "&amp;" as written, so
-                                // values are taken literally from the markup.
-                                szInvariant = xeProviderDetail.InnerXml;
+                                szInvariant = xeProviderDetail.InnerText;
                                 break;
                             case KeywordDescription:
-                                szDescription = xeProviderDetail.InnerXml;
+                                szDescription = xeProviderDetail.InnerText;
                                 break;
                             case KeywordType:
-                                szType = xeProviderDetail.InnerXml;
+                                szType = xeProviderDetail.InnerText;
                                 break;
                             case KeywordAssembly:
-                                szAssembly = xeProviderDetail.InnerXml;
+                                szAssembly = xeProviderDetail.InnerText;
                                 break;
                             case KeywordCulture:
-                                szCulture = xeProviderDetail.InnerXml;
+                                szCulture = xeProviderDetail.InnerText;
                                 break;
                             case KeywordFile:
-                                szFile = xeProviderDetail.InnerXml;
+                                szFile = xeProviderDetail.InnerText;
                                 break;
                             case KeywordDependency:
-                                listDependency.Add(xeProviderDetail.InnerXml);
+                                listDependency.Add(xeProviderDetail.InnerText);
                                 break;
                         }
                     }
@@ -493,9 +490,7 @@ namespace DataProvider.Installer
 
                     foreach (DbProvider dbp in listDbProviderToUninstall)
                     {
-                        // Names are compared case-sensitively here, although the lists were
-                        // matched case-insensitively.
-                        if (string.Compare(szName, dbp.Name) == 0)
+                        if (string.Compare(szName, dbp.Name, true) == 0)
                         {
                             listNodeToRemove.Add(xeProvider);
                             Program.Log("Found '" + szName + "' entry to remove in '" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "' section");
@@ -510,9 +505,8 @@ namespace DataProvider.Installer
                 {
                     // We remove space first
                     XmlNode xnPreviousSibling = xe.PreviousSibling;
-                    // Removes the indentation before the entry so no blank gap is left; a first
-                    // child without a preceding node would make this throw.
-                    if (xnPreviousSibling.NodeType == XmlNodeType.Whitespace)
+                    // Removes the indentation before the entry so no blank gap is left.
+                    if ((xnPreviousSibling != null) && (xnPreviousSibling.NodeType == XmlNodeType.Whitespace))
                         xnDbProviderFactories.RemoveChild(xnPreviousSibling);
 
                     string szName = xe.GetAttribute(KeywordName);
@@ -711,8 +705,7 @@ namespace DataProvider.Installer
 
         public static void Log(Exception e)
         {
-            // Source can be null for some exceptions, in which case this call itself throws.
-            Program.Log(e.Source.ToString().Trim() + "; " + e.Message.ToString().Trim(), false);
+            Program.Log((e.Source ?? string.Empty).Trim() + "; " + e.Message.ToString().Trim(), false);
         }
 
         [STAThread]

@@ -99,6 +99,18 @@ namespace DataProvider.Installer.Tests
         }
 
         [Fact]
+        public void InstallPassesOverCommentsAndReadsEscapedText()
+        {
+            WriteConfig(Provider("SQLite Data Provider", "Mono.Data.Sqlite", "Mono.Data.Sqlite.SqliteFactory", "Mono.Data.Sqlite.dll", "<!-- c -->", "R&amp;D provider"));
+
+            var (code, output) = Run("/install");
+
+            Assert.Equal(0, code);
+            Assert.Contains("Install completed", output);
+            Assert.Equal("R&D provider", Entries().Single(e => (string?)e.Attribute("name") == "SQLite Data Provider").Attribute("description")!.Value);
+        }
+
+        [Fact]
         public void UninstallRemovesEntriesAndFolders()
         {
             string[] stock = Entries().Select(e => e.ToString()).ToArray();
@@ -112,6 +124,20 @@ namespace DataProvider.Installer.Tests
             Assert.Equal(stock, Entries().Select(e => e.ToString()));
             Assert.Empty(Directory.GetFileSystemEntries(GacMsil));
             Assert.Contains("Nothing to uninstall", Run("/uninstall").Output);
+        }
+
+        [Fact]
+        public void UninstallMatchesNameInAnyCaseAndEntryWithNothingBeforeIt()
+        {
+            File.WriteAllText(MachineConfigPath, "<configuration><system.data><DbProviderFactories><add name=\"My Data Provider\" invariant=\"My.Data\" " +
+                "description=\"Mine\" type=\"My.Data.Factory, ProviderInstaller.Tests, Version=1.0.0.0, Culture=neutral, PublicKeyToken=None\"/></DbProviderFactories></system.data></configuration>");
+            WriteConfig(Provider("MY DATA PROVIDER", "My.Data", "My.Data.Factory", UnsignedFile));
+
+            var (code, output) = Run("/uninstall");
+
+            Assert.Equal(0, code);
+            Assert.Contains("Uninstall completed", output);
+            Assert.Empty(Entries());
         }
 
         [Fact]
@@ -133,7 +159,9 @@ namespace DataProvider.Installer.Tests
             string stock = File.ReadAllText(MachineConfigPath);
             string noCulture = Sqlite.Replace("<culture>neutral</culture>", "");
 
-            foreach (string? config in new[] { null, noCulture })
+            string missingFile = Provider("Missing Provider", "Missing.Data", "Missing.Data.Factory", "Nope.dll");
+
+            foreach (string? config in new[] { null, noCulture, missingFile })
             {
                 if (config != null)
                     WriteConfig(config);
