@@ -70,7 +70,7 @@ namespace DataProvider.Installer.Tests
 
         private XElement[] Entries() => XDocument.Load(MachineConfigPath).Descendants("DbProviderFactories").Elements("add").ToArray();
 
-        private string? TypeOf(string name) => Entries().SingleOrDefault(e => (string?)e.Attribute("name") == name)?.Attribute("type")?.Value;
+        private XElement Entry(string name) => Entries().Single(e => (string?)e.Attribute("name") == name);
 
         [Fact]
         public void InstallCopiesFilesAndRegistersProvidersNotYetInMachineConfig()
@@ -83,10 +83,10 @@ namespace DataProvider.Installer.Tests
 
             Assert.Equal(0, code);
             Assert.Contains("Install completed", output);
-            Assert.Equal(SqliteType, TypeOf("SQLite Data Provider"));
-            Assert.Equal("Unsigned.Data.Factory, ProviderInstaller.Tests, Version=1.0.0.0, Culture=neutral, PublicKeyToken=None", TypeOf("Unsigned Provider"));
+            Assert.Equal(SqliteType, Entry("SQLite Data Provider").Attribute("type")!.Value);
+            Assert.Equal("Unsigned.Data.Factory, ProviderInstaller.Tests, Version=1.0.0.0, Culture=neutral, PublicKeyToken=None", Entry("Unsigned Provider").Attribute("type")!.Value);
             Assert.Equal(5, Entries().Length);
-            Assert.Equal("System.Data.Odbc", Entries().Single(e => (string?)e.Attribute("name") == "Odbc Data Provider").Attribute("invariant")!.Value);
+            Assert.Equal("System.Data.Odbc", Entry("Odbc Data Provider").Attribute("invariant")!.Value);
             Assert.True(File.Exists(Path.Combine(GacMsil, "Mono.Data.Sqlite", "v4.0_4.0.0.0__0738eb9f132ed756", "Mono.Data.Sqlite.dll")));
             Assert.True(File.Exists(Path.Combine(GacMsil, "Unsigned.Data", "v4.0_1.0.0.0__None", UnsignedFile)));
             Assert.Equal("dependency", File.ReadAllText(Path.Combine(GacMsil, "Unsigned.Data", "v4.0_1.0.0.0__None", "Helper.dll")));
@@ -107,7 +107,7 @@ namespace DataProvider.Installer.Tests
 
             Assert.Equal(0, code);
             Assert.Contains("Install completed", output);
-            Assert.Equal("R&D provider", Entries().Single(e => (string?)e.Attribute("name") == "SQLite Data Provider").Attribute("description")!.Value);
+            Assert.Equal("R&D provider", Entry("SQLite Data Provider").Attribute("description")!.Value);
         }
 
         [Fact]
