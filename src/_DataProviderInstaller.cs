@@ -787,6 +787,8 @@ namespace DataProvider.Installer
                         else
                         {
                             Program.Log("Install failed", true);
+                            Environment.ExitCode = 3;
+                            return;
                         }
                     }
                     else
@@ -841,6 +843,8 @@ namespace DataProvider.Installer
                         else
                         {
                             Program.Log("Uninstall failed", true);
+                            Environment.ExitCode = 3;
+                            return;
                         }
                     }
                     else
@@ -856,8 +860,8 @@ namespace DataProvider.Installer
                 return;
             }
 
-            // Install or uninstall failures still end with exit code 0; only the log and console
-            // show them.
+            // Install or uninstall failures return above with exit code 3; success, nothing to do
+            // and an unknown argument end here.
             Environment.ExitCode = 0;
         }
     }

@@ -96,6 +96,12 @@ namespace DataProvider.Installer.Tests
             string installed = File.ReadAllText(MachineConfigPath);
             Assert.Contains("Nothing to install", Run("/install").Output);
             Assert.Equal(installed, File.ReadAllText(MachineConfigPath));
+
+            // With no machine.config to copy, the install fails and says so in its exit code.
+            File.Delete(MachineConfigPath);
+            (code, output) = Run("/install");
+            Assert.Equal(3, code);
+            Assert.Contains("Install failed", output);
         }
 
         [Fact]
@@ -116,8 +122,17 @@ namespace DataProvider.Installer.Tests
             string[] stock = Entries().Select(e => e.ToString()).ToArray();
             WriteConfig(Sqlite, Unsigned);
             Assert.Contains("Install completed", Run("/install").Output);
+            string installed = File.ReadAllText(MachineConfigPath);
 
+            // A folder in the way of the local copy makes the uninstall fail, with its exit code.
+            Directory.CreateDirectory(Path.Combine(dir, "machine.config"));
             var (code, output) = Run("/uninstall");
+            Assert.Equal(3, code);
+            Assert.Contains("Uninstall failed", output);
+            Assert.Equal(installed, File.ReadAllText(MachineConfigPath));
+            Directory.Delete(Path.Combine(dir, "machine.config"), true);
+
+            (code, output) = Run("/uninstall");
 
             Assert.Equal(0, code);
             Assert.Contains("Uninstall completed", output);
