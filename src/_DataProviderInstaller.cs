@@ -208,15 +208,21 @@ namespace DataProvider.Installer
 
             AppDomain appDomain = AppDomain.CreateDomain("temp");
 
-            AssemblyName an = new AssemblyName();
-            an.CodeBase = assemblyPath;
-            Assembly assembly = appDomain.Load(an);
+            byte[] szTokenArray;
+            try
+            {
+                AssemblyName an = new AssemblyName();
+                an.CodeBase = assemblyPath;
+                Assembly assembly = appDomain.Load(an);
 
-            byte[] szTokenArray = assembly.GetName().GetPublicKeyToken();
-
-            // The name is read before unloading; the byte array is already copied into this domain
-            // by then.
-            AppDomain.Unload(appDomain);
+                szTokenArray = assembly.GetName().GetPublicKeyToken();
+            }
+            finally
+            {
+                // The name is read before unloading; the byte array is already copied into this domain
+                // by then. A failed load unloads the domain too.
+                AppDomain.Unload(appDomain);
+            }
 
             // An unsigned assembly yields an empty token and is reported as "None", the form used
             // in type strings.
@@ -240,14 +246,20 @@ namespace DataProvider.Installer
         {
             AppDomain appDomain = AppDomain.CreateDomain("temp");
 
-            AssemblyName an = new AssemblyName();
-            an.CodeBase = assemblyPath;
+            string version;
+            try
+            {
+                AssemblyName an = new AssemblyName();
+                an.CodeBase = assemblyPath;
 
-            Assembly assembly = appDomain.Load(an);
+                Assembly assembly = appDomain.Load(an);
 
-            string version = assembly.GetName().Version.ToString(4);
-
-            AppDomain.Unload(appDomain);
+                version = assembly.GetName().Version.ToString(4);
+            }
+            finally
+            {
+                AppDomain.Unload(appDomain);
+            }
 
             return version;
         }
