@@ -451,22 +451,25 @@ namespace DataProvider.Installer
                 xdoc.Save(MachineConfigFileName + ".tmp");
 
                 // Remove space in empty node (Ex:<add/>)
-                StreamReader s = File.OpenText(MachineConfigFileName + ".tmp");
-                StreamWriter d = File.CreateText(MachineConfigFileName);
-
-                while (!s.EndOfStream)
+                try
                 {
-                    string sz = s.ReadLine();
-                    // Saving writes empty elements as "<add ... />"; removing the space keeps the
-                    // style of the rest of the file.
-                    sz = sz.Replace(" />", "/>");
-                    d.WriteLine(sz);
+                    using (StreamReader s = File.OpenText(MachineConfigFileName + ".tmp"))
+                    using (StreamWriter d = File.CreateText(MachineConfigFileName))
+                    {
+                        while (!s.EndOfStream)
+                        {
+                            string sz = s.ReadLine();
+                            // Saving writes empty elements as "<add ... />"; removing the space keeps the
+                            // style of the rest of the file.
+                            sz = sz.Replace(" />", "/>");
+                            d.WriteLine(sz);
+                        }
+                    }
                 }
-
-                s.Close();
-                d.Close();
-
-                File.Delete(MachineConfigFileName + ".tmp");
+                finally
+                {
+                    File.Delete(MachineConfigFileName + ".tmp");
+                }
 
                 Program.Log("Local '" + MachineConfigFileName + "' updated for registered");
             }
@@ -548,20 +551,23 @@ namespace DataProvider.Installer
                 xdoc.Save(MachineConfigFileName + ".tmp");
 
                 // Remove space in empty node (Ex:< add />)
-                StreamReader s = File.OpenText(MachineConfigFileName + ".tmp");
-                StreamWriter d = File.CreateText(MachineConfigFileName);
-
-                while (!s.EndOfStream)
+                try
                 {
-                    string sz = s.ReadLine();
-                    sz = sz.Replace(" />", "/>");
-                    d.WriteLine(sz);
+                    using (StreamReader s = File.OpenText(MachineConfigFileName + ".tmp"))
+                    using (StreamWriter d = File.CreateText(MachineConfigFileName))
+                    {
+                        while (!s.EndOfStream)
+                        {
+                            string sz = s.ReadLine();
+                            sz = sz.Replace(" />", "/>");
+                            d.WriteLine(sz);
+                        }
+                    }
                 }
-
-                s.Close();
-                d.Close();
-
-                File.Delete(MachineConfigFileName + ".tmp");
+                finally
+                {
+                    File.Delete(MachineConfigFileName + ".tmp");
+                }
 
                 Program.Log("Local '" + MachineConfigFileName + "' updated for unregistered");
             }
