@@ -124,32 +124,32 @@ namespace DataProvider.Installer
 
                     // Comments and text nodes inside a provider fall through the switch below
                     // by their names ("#comment", "#text"), like unknown elements.
-                    foreach (XmlNode xeProviderDetail in xeProvider.ChildNodes)
+                    foreach (XmlNode xnProviderDetail in xeProvider.ChildNodes)
                     {
                         // Element names are matched in lower case, so "Invariant" and "INVARIANT"
                         // both work; unknown elements are ignored.
-                        switch (xeProviderDetail.Name.ToLower())
+                        switch (xnProviderDetail.Name.ToLower())
                         {
                             case KeywordInvariant:
-                                szInvariant = xeProviderDetail.InnerText;
+                                szInvariant = xnProviderDetail.InnerText;
                                 break;
                             case KeywordDescription:
-                                szDescription = xeProviderDetail.InnerText;
+                                szDescription = xnProviderDetail.InnerText;
                                 break;
                             case KeywordType:
-                                szType = xeProviderDetail.InnerText;
+                                szType = xnProviderDetail.InnerText;
                                 break;
                             case KeywordAssembly:
-                                szAssembly = xeProviderDetail.InnerText;
+                                szAssembly = xnProviderDetail.InnerText;
                                 break;
                             case KeywordCulture:
-                                szCulture = xeProviderDetail.InnerText;
+                                szCulture = xnProviderDetail.InnerText;
                                 break;
                             case KeywordFile:
-                                szFile = xeProviderDetail.InnerText;
+                                szFile = xnProviderDetail.InnerText;
                                 break;
                             case KeywordDependency:
-                                listDependency.Add(xeProviderDetail.InnerText);
+                                listDependency.Add(xnProviderDetail.InnerText);
                                 break;
                         }
                     }
@@ -208,14 +208,14 @@ namespace DataProvider.Installer
 
             AppDomain appDomain = AppDomain.CreateDomain("temp");
 
-            byte[] szTokenArray;
+            byte[] tokenBytes;
             try
             {
                 AssemblyName an = new AssemblyName();
                 an.CodeBase = assemblyPath;
                 Assembly assembly = appDomain.Load(an);
 
-                szTokenArray = assembly.GetName().GetPublicKeyToken();
+                tokenBytes = assembly.GetName().GetPublicKeyToken();
             }
             finally
             {
@@ -226,14 +226,14 @@ namespace DataProvider.Installer
 
             // An unsigned assembly yields an empty token and is reported as "None", the form used
             // in type strings.
-            if ((szTokenArray == null) || (szTokenArray.Length == 0))
+            if ((tokenBytes == null) || (tokenBytes.Length == 0))
                 szToken = "None";
             else
             {
                 // Each byte becomes two lower-case hex digits, so an 8-byte token gives 16
                 // characters, e.g. bytes 0xB7 0x7A give "b77a".
-                for (int i = 0; i < szTokenArray.GetLength(0); i++)
-                    szToken += string.Format("{0:x2}", szTokenArray[i]);
+                for (int i = 0; i < tokenBytes.GetLength(0); i++)
+                    szToken += string.Format("{0:x2}", tokenBytes[i]);
             }
             return szToken;
         }
@@ -277,7 +277,7 @@ namespace DataProvider.Installer
             @"%SystemRoot%\Microsoft.NET\assembly\GAC_MSIL\";
 
         private const string KeywordConfiguration = "configuration";
-        private const string KeywordSytemData = "system.data";
+        private const string KeywordSystemData = "system.data";
         private const string KeywordDbProviderFactories = "DbProviderFactories";
         private const string KeywordAdd = "add";
         private const string KeywordName = "name";
@@ -378,7 +378,7 @@ namespace DataProvider.Installer
                 xdoc.Load(szOriginalMachineConfigPath);
 
                 // configuration/system.data/DbProviderFactories/add
-                foreach (XmlElement xe in xdoc.SelectNodes("//" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "/" + KeywordAdd))
+                foreach (XmlElement xe in xdoc.SelectNodes("//" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories + "/" + KeywordAdd))
                 {
                     string szName = xe.GetAttribute(KeywordName);
                     string szInvariant = xe.GetAttribute(KeywordInvariant);
@@ -411,7 +411,7 @@ namespace DataProvider.Installer
                 xdoc.Load(MachineConfigFileName);
 
                 // configuration/system.data/DbProviderFactories/
-                XmlNode xnDbProviderFactories = xdoc.DocumentElement.SelectSingleNode("//" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories);
+                XmlNode xnDbProviderFactories = xdoc.DocumentElement.SelectSingleNode("//" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories);
 
                 foreach (DbProvider dbp in listDbProviderToInstall)
                 {
@@ -437,7 +437,7 @@ namespace DataProvider.Installer
                     t = xdoc.CreateSignificantWhitespace("\r\n");
                     xnDbProviderFactories.AppendChild(t);
 
-                    Program.Log("Add '" + dbp.Name + "' entry in '" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "' section");
+                    Program.Log("Add '" + dbp.Name + "' entry in '" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories + "' section");
                 }
 
                 // Indents the closing tag of the section, which follows the last appended line
@@ -494,12 +494,12 @@ namespace DataProvider.Installer
                 xdoc.Load(MachineConfigFileName);
 
                 // configuration/system.data/DbProviderFactories/
-                XmlNode xnDbProviderFactories = xdoc.DocumentElement.SelectSingleNode("//" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories);
+                XmlNode xnDbProviderFactories = xdoc.DocumentElement.SelectSingleNode("//" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories);
 
                 List<XmlElement> listNodeToRemove = new List<XmlElement>();
 
                 // configuration/system.data/DbProviderFactories/add/
-                foreach (XmlElement xeProvider in xdoc.SelectNodes("//" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "/" + KeywordAdd))
+                foreach (XmlElement xeProvider in xdoc.SelectNodes("//" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories + "/" + KeywordAdd))
                 {
                     string szName = xeProvider.GetAttribute(KeywordName);
 
@@ -508,7 +508,7 @@ namespace DataProvider.Installer
                         if (string.Compare(szName, dbp.Name, true) == 0)
                         {
                             listNodeToRemove.Add(xeProvider);
-                            Program.Log("Found '" + szName + "' entry to remove in '" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "' section");
+                            Program.Log("Found '" + szName + "' entry to remove in '" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories + "' section");
                             break;
                         }
                     }
@@ -526,7 +526,7 @@ namespace DataProvider.Installer
 
                     string szName = xe.GetAttribute(KeywordName);
 
-                    Program.Log("Remove '" + szName + "' entry in '" + KeywordConfiguration + "/" + KeywordSytemData + "/" + KeywordDbProviderFactories + "' section");
+                    Program.Log("Remove '" + szName + "' entry in '" + KeywordConfiguration + "/" + KeywordSystemData + "/" + KeywordDbProviderFactories + "' section");
                     
                     xnDbProviderFactories.RemoveChild(xe);
                 }
@@ -706,10 +706,10 @@ namespace DataProvider.Installer
         {
             try
             {
-                StreamWriter webdata = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\" + "ProviderInstaller.log", true);
-                webdata.WriteLine(System.DateTime.Now.ToString() + " - " + message);
-                webdata.Flush();
-                webdata.Close();
+                StreamWriter swLog = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\" + "ProviderInstaller.log", true);
+                swLog.WriteLine(System.DateTime.Now.ToString() + " - " + message);
+                swLog.Flush();
+                swLog.Close();
                 if (bAddConsole)
                     Console.WriteLine(message);
             }
