@@ -232,7 +232,7 @@ namespace DataProvider.Installer
             {
                 // Each byte becomes two lower-case hex digits, so an 8-byte token gives 16
                 // characters, e.g. bytes 0xB7 0x7A give "b77a".
-                for (int i = 0; i < tokenBytes.GetLength(0); i++)
+                for (int i = 0; i < tokenBytes.Length; i++)
                     szToken += string.Format("{0:x2}", tokenBytes[i]);
             }
             return szToken;
@@ -442,9 +442,7 @@ namespace DataProvider.Installer
 
                 // Indents the closing tag of the section, which follows the last appended line
                 // break.
-                XmlSignificantWhitespace w = null;
-                w = xdoc.CreateSignificantWhitespace("        ");
-                xnDbProviderFactories.AppendChild(w);
+                xnDbProviderFactories.AppendChild(xdoc.CreateSignificantWhitespace("        "));
 
                 // Saved to a temporary file first because the rewrite below reads the saved text
                 // line by line into the real file.
@@ -535,9 +533,9 @@ namespace DataProvider.Installer
                 // element.
                 bool bClean = true;
 
-                foreach (var xn in xnDbProviderFactories.ChildNodes)
+                foreach (XmlNode xn in xnDbProviderFactories.ChildNodes)
                 {
-                    if (((XmlNode)xn).NodeType != XmlNodeType.Whitespace)
+                    if (xn.NodeType != XmlNodeType.Whitespace)
                     {
                         bClean = false;
                         break;
@@ -707,7 +705,7 @@ namespace DataProvider.Installer
             try
             {
                 StreamWriter swLog = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\" + "ProviderInstaller.log", true);
-                swLog.WriteLine(System.DateTime.Now.ToString() + " - " + message);
+                swLog.WriteLine(DateTime.Now.ToString() + " - " + message);
                 swLog.Flush();
                 swLog.Close();
                 if (bAddConsole)
@@ -723,7 +721,7 @@ namespace DataProvider.Installer
 
         public static void Log(Exception e)
         {
-            Program.Log((e.Source ?? string.Empty).Trim() + "; " + e.Message.ToString().Trim(), false);
+            Program.Log((e.Source ?? string.Empty).Trim() + "; " + e.Message.Trim(), false);
         }
 
         [STAThread]
